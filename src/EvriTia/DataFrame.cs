@@ -1,0 +1,10 @@
+namespace EvriTia
+{
+    public class DataFrame
+    {
+        public DataFrame()
+        {
+            
+        }
+    }
+}

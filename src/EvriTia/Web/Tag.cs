@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+namespace EvriTia.Web {
+    public class Tag {
+        public Dictionary<string, string> Attributes { get; set; } = new Dictionary<string, string>();
+    }
+}
