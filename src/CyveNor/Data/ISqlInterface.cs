@@ -47,6 +47,10 @@ namespace CyveNor.Data
 		public abstract int Timeout { get; set; }
 		public abstract DataSet Generic_Execute(string ProcName, Hashtable HashIn, ref Hashtable HashOut, CommandType commantType = CommandType.StoredProcedure);
 		public abstract DataSet Generic_DsRead(string ProcName, Hashtable HashIn, CommandType commandType = CommandType.StoredProcedure);
+		public DataSet Generic_DsRead(string strSql)
+		{
+			return Generic_DsRead(strSql, null, CommandType.Text);
+		}
 		public abstract DataSet Generic_DsRead(string ProcName, Hashtable HashIn, ref Hashtable HashOut, CommandType SqlCommandType = CommandType.StoredProcedure);
 		public abstract string CreateUpdateSql(string _TableName, Hashtable HashIn, string PK_NAME, object PK_ID);
 		public abstract string CreateInsertSql(string _TableName, Hashtable HashIn, string TableKey = null, ISqlInterface.InsertSqlMode insertSqlModel = ISqlInterface.InsertSqlMode.Values);
