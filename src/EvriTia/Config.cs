@@ -5,7 +5,10 @@ namespace EvriTia
 {
     public static class Config
     {
-        private static IConfiguration configuration;
+        private static IConfiguration configuration = new ConfigurationBuilder()
+            .SetBasePath(System.AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: true)
+            .Build();
         public static string Get(string name)
         {
             return configuration[name];

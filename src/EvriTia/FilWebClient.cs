@@ -256,6 +256,7 @@ namespace EvriTia
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
             ErrorResponse = "";
+            _request = request;
             return request;
         }
 

@@ -16,12 +16,12 @@ namespace EvriTia
 
         public static string AddToEndOfFileName(string fullFileName, string stringToAppend)
         {
-            return Path.GetDirectoryName(fullFileName) + "\\" + Path.GetFileNameWithoutExtension(fullFileName) + stringToAppend + Path.GetExtension(fullFileName);
+            return Path.GetDirectoryName(fullFileName) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(fullFileName) + stringToAppend + Path.GetExtension(fullFileName);
         }
 
         public static string ReplaceExtension(string fullFileName, string newExtension)
         {
-            return Path.GetDirectoryName(fullFileName) + "\\" + Path.GetFileNameWithoutExtension(fullFileName) + "." + newExtension;
+            return Path.GetDirectoryName(fullFileName) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(fullFileName) + "." + newExtension;
         }
 
     }

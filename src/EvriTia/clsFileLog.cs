@@ -30,7 +30,7 @@ namespace EvriTia
         {
             get
             {
-                var fileName = Path.GetDirectoryName(OriginalFileName) + @"\" + Path.GetFileNameWithoutExtension(OriginalFileName);
+                var fileName = Path.GetDirectoryName(OriginalFileName) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(OriginalFileName);
 
                 switch (ArchiveMode)
                 {

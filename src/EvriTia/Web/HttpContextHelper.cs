@@ -28,7 +28,7 @@ namespace EvriTia.Web {
         }
 
         public static string MapPath(string path) {
-            return System.IO.Path.GetFullPath(webHostEnvironment.WebRootPath + "\\" + path);
+            return System.IO.Path.GetFullPath(webHostEnvironment.WebRootPath + System.IO.Path.DirectorySeparatorChar + path);
         }
         public static string GetAbsoluteUrl(string  path) {
             var request = Current.Request;
