@@ -108,7 +108,7 @@ namespace EvriTia
         /// <param name="period">how many value to consider for the mean</param>
         public static List<double> RollingMean(this List<double> values, int period)
         {
-            return Enumerable.Range(0, values.Count - period)
+            return Enumerable.Range(0, values.Count - period + 1)
                 .Select(n => values.Skip(n).Take(period).Average())
                 .ToList();
         }
@@ -138,21 +138,21 @@ namespace EvriTia
         /// <param name="period">how many value to consider for the mean</param>
         public static double[] RollingMean(this double[] values, int period)
         {
-            return Enumerable.Range(0, values.Length - period)
+            return Enumerable.Range(0, values.Length - period + 1)
                 .Select(n => values.Skip(n).Take(period).Average())
                 .ToArray();
         }
 
         public static double[] RollingStdDev(this double[] values, int period)
         {
-            return Enumerable.Range(0, values.Length - period)
+            return Enumerable.Range(0, values.Length - period + 1)
                 .Select(n => values.Skip(n).Take(period).ToList().StandardDeviation())
                 .ToArray();
         }
 
         public static List<double> RollingStdDev(this List<double> values, int period)
         {
-            return Enumerable.Range(0, values.Count - period)
+            return Enumerable.Range(0, values.Count - period + 1)
                 .Select(n => values.Skip(n).Take(period).ToList().StandardDeviation())
                 .ToList();
         }
