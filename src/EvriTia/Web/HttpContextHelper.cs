@@ -35,6 +35,7 @@ namespace EvriTia.Web {
             var uriBuilder = new UriBuilder {
                 Scheme = request.Scheme,
                 Host = request.Host.Host,
+                Port = request.Host.Port ?? -1,
                 Path = path,
                 Query = request.QueryString.ToString()
             };
@@ -46,6 +47,7 @@ namespace EvriTia.Web {
             var uriBuilder = new UriBuilder {
                 Scheme = request.Scheme,
                 Host = request.Host.Host,
+                Port = request.Host.Port ?? -1,
                 Path = UrlHelper.Content(path)                
             };
 
@@ -56,6 +58,7 @@ namespace EvriTia.Web {
             var uriBuilder = new UriBuilder {
                 Scheme = request.Scheme,
                 Host = request.Host.Host,
+                Port = request.Host.Port ?? -1,
                 Path = request.PathBase.ToString() + request.Path.ToString(),
                 Query = request.QueryString.ToString()
             };
