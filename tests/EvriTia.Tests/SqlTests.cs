@@ -125,7 +125,7 @@ namespace EvriTia.Tests
             var saved = AllItems();
             saved[0].Amount = 100;
             saved.Add(NewItem("new", 6));
-            Item.SaveAll(saved, new List<string> { "ID" }, Item.SaveOptions.Update, sql, false);
+            Assert.Equal(6, Item.SaveAll(saved, new List<string> { "ID" }, Item.SaveOptions.Update, sql, false));
             var all = AllItems();
             Assert.Equal(6, all.Count);
             Assert.Equal(100, all[0].Amount);

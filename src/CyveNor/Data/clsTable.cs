@@ -450,6 +450,7 @@ namespace CyveNor.Data
 
                         //EXECUTE
                         var dsAction = SQLInterface.Generic_Execute(strSql, null, ref HashOut);
+                        c += row.Count;
 
                         if (row.Count == 1)
                         {
