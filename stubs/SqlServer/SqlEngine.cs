@@ -377,7 +377,7 @@ namespace SqlServerStandIn
             for (int i = 0; i < columns.Columns.Count; i++)
             {
                 bool text = columns.Columns[i].Type == "nvarchar";
-                collations.Rows.Add(new object[] { (long)(i + 1), columns.Columns[i].Name, text ? new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 } : null, text ? "SQL_Latin1_General_CP1_CI_AS" : null });
+                collations.Rows.Add(new object[] { (long)(i + 1), columns.Columns[i].Name, text ? TdsType.DefaultCollation : null, text ? "SQL_Latin1_General_CP1_CI_AS" : null });
             }
             var trancount = new StatementResult { Columns = new List<Column> { new Column { Name = "", Type = "int" } } };
             trancount.Rows.Add(new object[] { transaction == null ? 0L : 1L });

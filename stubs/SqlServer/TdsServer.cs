@@ -55,7 +55,6 @@ namespace SqlServerStandIn
     class TdsSession
     {
         const byte DONE = 0xFD, DONEPROC = 0xFE, DONEINPROC = 0xFF;
-        static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         readonly TcpClient client;
         readonly NetworkStream stream;
@@ -180,7 +179,7 @@ namespace SqlServerStandIn
         static void Login(BinaryWriter w)
         {
             WriteEnvChange(w, 1, BVarChar("master"), BVarChar("master"));
-            WriteEnvChange(w, 7, new byte[] { 5 }.Concat(Collation).ToArray(), new byte[] { 0 });
+            WriteEnvChange(w, 7, new byte[] { 5 }.Concat(TdsType.DefaultCollation).ToArray(), new byte[] { 0 });
             WriteEnvChange(w, 4, BVarChar("4096"), BVarChar("4096"));
             var ack = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
             ack.Write((byte)1);
