@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using CyveNor.Data;
 using Xunit;
 
@@ -41,7 +42,8 @@ namespace EvriTia.Tests
             clsCache.SetCache("ClassA", "one", "v1");
             clsCache.SetCache("ClassA", "two", "v2");
             clsCache.SetCache("ClassB", "one", "v3");
-            clsCache.SetCache("pre_x", 4);
+            clsCache.SetCache("pre_x", new MemoryStream());
+            clsCache.SetCache("ClassB:pre_y", 6);
             clsCache.SetCache("old", 5, -1);
             Assert.Equal("v1", clsCache.GetCache("ClassA", "one"));
             Assert.Null(clsCache.GetCache("old"));
@@ -50,13 +52,17 @@ namespace EvriTia.Tests
             clsCache.ClearCacheByClassName("classa");
             Assert.Null(clsCache.GetCache("ClassA", "two"));
             Assert.Equal("v3", clsCache.GetCache("ClassB:one"));
+            var stream = (MemoryStream)clsCache.GetCache("pre_x");
             clsCache.ClearCacheByPrefix("pre_");
             Assert.Null(clsCache.GetCache("pre_x"));
+            Assert.False(stream.CanRead);
+            Assert.Equal(6, clsCache.GetCache("ClassB:pre_y"));
             clsCache.ClearCacheByRegex("^ClassB:");
             Assert.Empty(clsCache.CachedObjects);
-            clsCache.SetCache("z", 1);
+            clsCache.SetCache("z", stream = new MemoryStream());
             clsCache.ClearAllCache();
             Assert.Empty(clsCache.CachedObjects);
+            Assert.False(stream.CanRead);
         }
 
         [Fact]
@@ -101,6 +107,7 @@ namespace EvriTia.Tests
             Assert.Equal("N'l''a'", sql.CreateFieldValues(H("l'a")));
             Assert.Equal("[f],[a]]b]", sql.CreateFieldsList(new Hashtable { { "f", 1 } }) + ",[a]]b]");
             Assert.Equal("INSERT INTO tblX([f])  output INSERTED.ID VALUES(N'x')", sql.CreateInsertSql("tblX", H("x"), "ID"));
+            Assert.Equal("INSERT INTO tblX([f])  VALUES(0x0AFF)", sql.CreateInsertSql("tblX", H(new byte[] { 10, 255 })));
             Assert.Equal("INSERT INTO tblX([f])  SELECT '2'", sql.CreateInsertSql("tblX", H(2), null, ISqlInterface.InsertSqlMode.Select));
             Assert.Equal("UPDATE tblX SET [f]=NULL WHERE ID='5'", sql.CreateUpdateSql("tblX", H(null), "ID", "5'"));
             Assert.Equal("[f] IS NULL", clsSqlInterface.CreateFieldsPair(H(null), "Where"));
@@ -135,6 +142,7 @@ namespace EvriTia.Tests
             Assert.Equal(2.5, item.Amount);
 
             Assert.Equal("[ID],[Name],[Amount],[Active],[State],[Created]", item.CreateFieldsString());
+            Assert.Equal("[ID], [Name], [Amount], [Active], [State], [Created]", item.CreateFieldsString(", "));
             Assert.Throws<Exception>(() => item.CreateDynamicProperties());
             Assert.Equal("Convert.ToInt32(it[\"ID\"]) as ID,Convert.ToString(it[\"Name\"]) as Name,Convert.ToBoolean(iif(it[\"Flag\"]==null,1,0)) as Flag",
                 new Plain().CreateDynamicProperties());

@@ -69,6 +69,8 @@ namespace EvriTia.Tests
             var ds = sql.Generic_DsRead("spItems", new Hashtable { { "MinAmount", 2.0 } }, ref HashOut);
             Assert.Equal(1, HashOut["Total"]);
             Assert.Equal("a", ds.Tables[0].Rows.Cast<DataRow>().Single()["Name"]);
+            var values = sql.Generic_DsRead("SELECT @Title AS t, @When AS w", new Hashtable { { "Title", "May 1968" }, { "When", DateTime.MinValue } }, CommandType.Text).Tables[0].Rows[0];
+            Assert.Equal(new object[] { "May 1968", DBNull.Value }, values.ItemArray);
             Assert.Equal(typeof(bool), sql.Generic_DsRead("SELECT TOP 1 * FROM tblItems").Tables[0].Columns["Active"].DataType);
 
             using (var smtp = EvriTiaTests.StartSmtp())
@@ -227,6 +229,10 @@ namespace EvriTia.Tests
             Assert.Equal("test", ok.parameters["who"]);
             Assert.Equal(ISqlInterface.Execute.ExecuteResult.OK, Save(2).executeResult);
             Assert.Equal(2.0, new SqliteCommand("SELECT Amount FROM tblItems WHERE Name = 'a'", own.Connection).ExecuteScalar());
+            var byKey = NewItem("b", 4);
+            byKey.ID = 1;
+            byKey.Save(own);
+            Assert.Equal("b", new SqliteCommand("SELECT group_concat(Name) FROM tblItems", own.Connection).ExecuteScalar());
 
             new SqliteCommand("DROP TABLE tblItems", own.Connection).ExecuteNonQuery();
             var ko = Save(3);

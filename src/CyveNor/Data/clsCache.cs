@@ -81,7 +81,7 @@ namespace CyveNor.Data
 		{
 			if (CachedObjects != null)
 			{
-				foreach (var item in CachedObjects)
+				foreach (var item in CachedObjects.Values)
 				{
 					try
 					{
@@ -100,10 +100,9 @@ namespace CyveNor.Data
 		{
 			if (CachedObjects != null)
 			{
-				var regex = Prefix + "(.*)";
 				foreach (string key in CachedObjects.Keys.Cast<string>().ToList())
 				{
-					if (Regex.Match(key, regex).Success)
+					if (key.StartsWith(Prefix, StringComparison.Ordinal))
 					{
 						try
 						{
@@ -170,7 +169,7 @@ namespace CyveNor.Data
 		}
 
 		[Serializable]
-		public class clsCacheObject
+		public class clsCacheObject : IDisposable
 		{
 			public string ObjectName;
 
@@ -184,6 +183,11 @@ namespace CyveNor.Data
 				this.ObjectToCache = ObjectToCache;
 				this.TTLMinutes = TTLMinutes;
 				this.ExpireDate = DateTime.Now.AddMinutes(TTLMinutes);
+			}
+
+			public void Dispose()
+			{
+				(ObjectToCache as IDisposable)?.Dispose();
 			}
 		}
 	}

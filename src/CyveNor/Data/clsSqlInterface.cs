@@ -70,7 +70,7 @@ namespace CyveNor.Data
 				{
 					//di ogni data controlla se SQLDBNull
 					//s/numero/data/carattere
-					if (UtilitiesData.IsDate(HashIn[strKey]))
+					if (HashIn[strKey] is DateTime)
 					{
 						if ((DateTime)HashIn[strKey] != DateTime.MinValue)
 							sPar = new SqlParameter(Convert.ToString("@" + strKey), HashIn[strKey]);
@@ -214,6 +214,10 @@ namespace CyveNor.Data
 				else if (UtilitiesData.IsNumericType(HashIn[strKey].GetType()))
 				{
 					strFieldValues = strFieldValues + "'" + Convert.ToDouble(HashIn[strKey]).ToString(MyCultureInfo.NumberFormat).Replace("'", "''") + "',";
+				}
+				else if (HashIn[strKey] is byte[])
+				{
+					strFieldValues = strFieldValues + "0x" + string.Join("", ((byte[])HashIn[strKey]).Select(n => n.ToString("X2"))) + ",";
 				}
 				else
 				{

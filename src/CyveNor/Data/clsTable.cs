@@ -476,7 +476,7 @@ namespace CyveNor.Data
                                 strUpdSql += " WHERE ";
                                 foreach (var match in MatchFields)
                                 {
-                                    strUpdSql += string.Format(" {0}='{1}' AND ", match, fieldsHash[match]?.ToString().Replace("'", "''"));
+                                    strUpdSql += string.Format(" {0}='{1}' AND ", match, Item.GetProperty(match)?.ToString().Replace("'", "''"));
                                 }
                                 strUpdSql = strUpdSql.Substring(0, strUpdSql.Length - 4);
                             }
@@ -766,7 +766,7 @@ namespace CyveNor.Data
                 retVal = retVal + "["+item + "]" + Separator;
 
 
-            retVal = retVal.Substring(0, retVal.Length - 1);
+            retVal = retVal.Substring(0, retVal.Length - Separator.Length);
             return retVal;
         }
 
