@@ -167,6 +167,7 @@ namespace EvriTia
             string content = "";
             Stream responseStream = null;
             WebException oldEx = null;
+            int retries = RetryTimes;
             if (string.IsNullOrWhiteSpace(contentType) && !string.IsNullOrEmpty(postData))
             {
                 Headers.Add("Content-Type", "application/x-www-form-urlencoded");
@@ -192,8 +193,8 @@ namespace EvriTia
                 {
                     oldEx = webEx;
                 }
-                RetryTimes--;
-            } while (oldEx != null && RetryTimes >= 0);
+                retries--;
+            } while (oldEx != null && retries >= 0);
 
             if (oldEx != null)
             {

@@ -5,6 +5,10 @@ using System.Linq;
 
 namespace EvriTia {
     public static class WebClientExtensions {
+        static WebClientExtensions() {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public static Encoding GetEncodingFrom(this NameValueCollection responseHeaders, Encoding defaultEncoding = null) {
             if (responseHeaders == null) {
                 throw new ArgumentNullException("responseHeaders");

@@ -210,7 +210,7 @@ namespace EvriTia
 
         public void Dispose()
         {
-            DequeueLog();
+            DequeueLogSlow();
         }
     }
 }

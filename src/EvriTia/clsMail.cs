@@ -80,7 +80,7 @@ namespace EvriTia
                 strErrorMessage = "IP Request: " + request_line + "\r\n";
                 strErrorMessage += "Errore all'indirizzo: " + URL + "\r\n\r\n";
                 strErrorMessage += "Method: " + Request.Method + "\r\n";
-                if (Request.Method.ToLower() == "post")
+                if (Request.Method.ToLower() == "post" && Request.HasFormContentType)
                 {
                     List<KeyValuePair<string, string>> formItems = new List<KeyValuePair<string, string>>();
                     foreach (var key in Request.Form)

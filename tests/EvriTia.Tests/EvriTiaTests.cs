@@ -169,23 +169,16 @@ namespace EvriTia.Tests
             using (var log = new clsFileLog(Path.Combine(dir, "log.txt"), clsFileLog.LogArchiveMode.Daily))
             {
                 log.WriteLine("first");
+                Thread.Sleep(20);
                 log.WriteLine("second");
             }
+            Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}\|first\n.*\|second\n$", File.ReadAllText(Path.Combine(dir, "log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt")));
             using (var log = new clsFileLog(Path.Combine(dir, "month.txt"), clsFileLog.LogArchiveMode.Monthly))
                 log.Write("m");
             clsFileLog.Write(Path.Combine(dir, "static.txt"), "s");
 
-            Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}\|first\n.*\|second\n$", ReadWhenWritten(Path.Combine(dir, "log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt"), "second\n"));
-            Assert.EndsWith("|m", ReadWhenWritten(Path.Combine(dir, "month_" + DateTime.Now.ToString("yyyy-MM") + ".txt"), "m"));
-            Assert.EndsWith("|s", ReadWhenWritten(Path.Combine(dir, "static.txt"), "s"));
-        }
-
-        // the log is written by a background task: wait for its last line
-        static string ReadWhenWritten(string file, string end)
-        {
-            for (int i = 0; i < 100 && !(File.Exists(file) && File.ReadAllText(file).EndsWith(end)); i++)
-                Thread.Sleep(50);
-            return File.ReadAllText(file);
+            Assert.EndsWith("|m", File.ReadAllText(Path.Combine(dir, "month_" + DateTime.Now.ToString("yyyy-MM") + ".txt")));
+            Assert.EndsWith("|s", File.ReadAllText(Path.Combine(dir, "static.txt")));
         }
     }
 }

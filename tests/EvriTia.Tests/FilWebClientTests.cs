@@ -41,7 +41,7 @@ namespace EvriTia.Tests
                 {
                     case "/latin":
                         encoding = Encoding.Latin1;
-                        response.ContentType = "text/plain; charset=ISO-8859-1";
+                        response.ContentType = "text/plain; charset=windows-1252";
                         body = "perché";
                         break;
                     case "/post":
@@ -110,6 +110,7 @@ namespace EvriTia.Tests
         public void Ex_RetriesThenThrowsWithErrorResponse()
         {
             var client = new FilWebClient(new CookieContainer()) { RetryTimes = 2 };
+            client.DownloadStringEx(root + "post");
             Assert.Throws<WebException>(() => client.PostStringEx(root + "fail", "a=1"));
             Assert.Equal(3, failures);
             Assert.Equal("failure body", client.ErrorResponse);

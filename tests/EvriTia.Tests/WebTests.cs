@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using EvriTia.Web;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
@@ -74,9 +75,11 @@ namespace EvriTia.Tests
         [Fact]
         public void ExceptionHandler_MailsAndRedirectsToError()
         {
+            var json = new HttpRequestMessage(HttpMethod.Post, "/Home/Fail?x=1") { Content = new StringContent("{}", Encoding.UTF8, "application/json") };
+            foreach (var request in new[] { new HttpRequestMessage(HttpMethod.Get, "/Home/Fail?x=1"), json })
             using (var smtp = EvriTiaTests.StartSmtp())
             {
-                var response = client.GetAsync("/Home/Fail?x=1").Result;
+                var response = client.SendAsync(request).Result;
                 Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
                 Assert.Equal("http://localhost/Error", response.Headers.Location.ToString());
                 var mail = EvriTiaTests.WaitForMail(smtp);
@@ -95,6 +98,7 @@ namespace EvriTia.Tests
             Assert.Contains("<link rel=\"stylesheet\" type=\"text/css\" href=\"/site.css\"></link>", page);
             Assert.Contains("<script id=\"site\" type=\"text/javascript\" src=\"/site.js\"></script>", page);
             Assert.Contains("<meta name=\"description\" content=\"EvriTia web example\"></meta>", page);
+            Assert.Contains("<style id=\"brand\">h1{color:red}</style>", page);
             Assert.Contains("<title>Benvenuto</title>", page);
             Assert.Contains("<title>Welcome</title>", Get("/", "en-US"));
             Assert.Contains("<title>Benvenuto</title>", Get("/", "fr-FR"));

@@ -8,6 +8,7 @@ namespace WebExample.Controllers {
             Header.AddCss("~/site.css");
             Header.AddScript("~/site.js", "site");
             AspNetCoreUtilities.AddMetaTag("description", "EvriTia web example");
+            AspNetCoreUtilities.AddStyle("brand", "h1{color:red}");
             ViewData["Title"] = HttpContextHelper.GetLocalizationService<SharedResource>().GetLocalizedString("Title");
             return View();
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace EvriTia.Web {
     public static class AspNetCoreUtilities {
         public static void AddStyle(string StyleName ,string Style) {
-
+            Header.AddMetaTag("style", new Tag { Attributes = new Dictionary<string, string> { { "id", StyleName } }, InnerText = Style });
         }
         public static void AddCss(string StyleSheetPath) {
             Header.AddCss(StyleSheetPath);

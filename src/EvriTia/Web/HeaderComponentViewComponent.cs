@@ -24,7 +24,7 @@ namespace EvriTia.Web {
                         var keyName = tag.Value.Attributes.Keys.ToArray()[i];
                         attributes += " " + keyName + "=\"" + tag.Value.Attributes[keyName] + "\"";
                     }
-                    retValue += "<"+tagName +" "+ attributes.Trim() + "></"+tagName+">\n";
+                    retValue += "<"+tagName +" "+ attributes.Trim() + ">" + tag.Value.InnerText + "</"+tagName+">\n";
                 }
             }
             return new HtmlContentViewComponentResult(new HtmlString(retValue));
