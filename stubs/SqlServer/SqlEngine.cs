@@ -1,7 +1,8 @@
 // Part of the SQL Server stand-in (see TdsServer.cs): runs T-SQL on SQLite, translating only what this library
-// and its callers send: [names], N'...' and 0x... literals, TOP n, GetDate(), SCOPE_IDENTITY(), @@ROWCOUNT,
-// SELECT @p = ..., INSERT ... OUTPUT INSERTED.col, INSERT without INTO, WITH (TABLOCK), DECLARE @t TABLE,
-// MERGE, CREATE TABLE with IDENTITY(1,1) and CREATE PROCEDURE. Procedures are kept in the table __procedures.
+// and its callers send: [names], N'...' and 0x... literals, TOP n, GetDate(), SCOPE_IDENTITY(), @@ROWCOUNT, ISNULL,
+// SELECT @p = ..., SET @p = ..., INSERT ... OUTPUT INSERTED.col, INSERT without INTO, WITH (TABLOCK), DECLARE @t TABLE,
+// DECLARE @v type, SET NOCOUNT, MERGE, CREATE TABLE with IDENTITY(1,1) (bit columns store 'True'/'False' as 1/0)
+// and CREATE PROCEDURE, its body in BEGIN ... END or not. Procedures are kept in the table __procedures.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -86,6 +87,9 @@ namespace SqlServerStandIn
                 }
                 if (Regex.IsMatch(sql, @"SET\s+FMTONLY\s+ON", Options))
                     return DescribeForBulkCopy(sql);
+                var block = Regex.Match(sql, @"^\s*BEGIN\s(?!\s*TRAN)(.*)\bEND\s*;?\s*$", Options);
+                if (block.Success)
+                    sql = block.Groups[1].Value;
                 foreach (var statement in SplitStatements(sql))
                 {
                     var result = ExecuteStatement(statement, variables);
@@ -194,6 +198,11 @@ namespace SqlServerStandIn
                 NonQuery("CREATE TEMP TABLE " + table + " (" + declare.Groups[2].Value + ")", null);
                 return null;
             }
+            var scalar = Regex.Match(statement, @"^DECLARE\s+@(\w+)\s+\w+\s*(\([^)]*\))?$", Options);
+            if (scalar.Success)
+                variables[scalar.Groups[1].Value] = null;
+            if (scalar.Success || Regex.IsMatch(statement, @"^SET\s+NOCOUNT\s+(ON|OFF)$", Options))
+                return null;
             foreach (var table in tableVariables)
                 statement = Regex.Replace(statement, "@" + table.Key + @"\b", table.Value, RegexOptions.IgnoreCase);
             statement = Translate(statement);
@@ -201,7 +210,7 @@ namespace SqlServerStandIn
             if (Regex.IsMatch(statement, @"^MERGE\s", Options))
                 return Merge(statement, variables);
 
-            var assign = Regex.Match(statement, @"^SELECT\s+@(\w+)\s*=\s*(.*)$", Options);
+            var assign = Regex.Match(statement, @"^(?:SELECT|SET)\s+@(\w+)\s*=\s*(.*)$", Options);
             if (assign.Success)
             {
                 var selected = Query("SELECT " + assign.Groups[2].Value, variables);
@@ -212,6 +221,9 @@ namespace SqlServerStandIn
             }
 
             var result = Query(statement, variables);
+            var created = Regex.Match(statement, @"^CREATE\s+TABLE\s+(?:\[?dbo\]?\.)?\[?(\w+)", Options);
+            if (created.Success)
+                StoreBitsAsNumbers(created.Groups[1].Value);
             if (Regex.IsMatch(statement, @"^INSERT\s", Options) && !Regex.IsMatch(statement, @"^INSERT\s+INTO\s+__tv_", Options))
                 scopeIdentity = Query("SELECT last_insert_rowid()", null).Rows[0][0];
             rowCount = result.Count;
@@ -253,10 +265,11 @@ namespace SqlServerStandIn
             s = Regex.Replace(s, @"@@ROWCOUNT\b", rowCount.ToString(CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
             s = Regex.Replace(s, @"@@TRANCOUNT\b", transaction == null ? "0" : "1", RegexOptions.IgnoreCase);
             s = Regex.Replace(s, @"\s*WITH\s*\(\s*TABLOCK\s*\)", "", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
             s = Regex.Replace(s, @"^INSERT\s+(?!INTO\b)", "INSERT INTO ", RegexOptions.IgnoreCase);
             var top = Regex.Match(s, @"^SELECT\s+TOP\s*\(?\s*(\d+)\s*\)?", RegexOptions.IgnoreCase);
             if (top.Success)
-                s = "SELECT" + s.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
+                s = "SELECT " + s.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
             var output = Regex.Match(s, @"\s+OUTPUT\s+(INSERTED\.\w+(?:\s*,\s*INSERTED\.\w+)*)", RegexOptions.IgnoreCase);
             if (output.Success && Regex.IsMatch(s, @"^INSERT\s", RegexOptions.IgnoreCase))
                 s = s.Remove(output.Index, output.Length) + " RETURNING " + Regex.Replace(output.Groups[1].Value, @"INSERTED\.", "", RegexOptions.IgnoreCase);
@@ -266,6 +279,14 @@ namespace SqlServerStandIn
                 s = Regex.Replace(s, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
             }
             return Regex.Replace(s, "\u0001(\\d+)\u0001", m => literals[int.Parse(m.Groups[1].Value)]);
+        }
+
+        /// <summary>SQL Server stores the text 'True'/'False' (or '1'/'0') in a bit column as 1/0: triggers do it here.</summary>
+        void StoreBitsAsNumbers(string table)
+        {
+            foreach (var column in Query("SELECT name FROM pragma_table_info(@table) WHERE lower(type) = 'bit'", new Dictionary<string, object> { { "table", table } }).Rows.Select(r => (string)r[0]))
+                foreach (var action in new[] { "INSERT", "UPDATE" })
+                    NonQuery("CREATE TRIGGER [__bit_" + table + "_" + column + "_" + action + "] AFTER " + action + " ON [" + table + "] WHEN typeof(NEW.[" + column + "]) = 'text' BEGIN UPDATE [" + table + "] SET [" + column + "] = lower(NEW.[" + column + "]) IN ('true', '1') WHERE rowid = NEW.rowid; END", null);
         }
 
         static string Literal(object value)
@@ -449,6 +470,7 @@ namespace SqlServerStandIn
             if (d.Contains("bit") || d.Contains("bool")) return "bit";
             if (d.Contains("float") || d.Contains("real") || d.Contains("double")) return "float";
             if (d.Contains("decimal") || d.Contains("numeric") || d.Contains("money")) return "decimal";
+            if (Regex.IsMatch(d, @"^time\b")) return "time";
             if (d.Contains("date")) return "datetime";
             if (d.Contains("binary") || d.Contains("blob") || d.Contains("image")) return "varbinary";
             return "nvarchar";

@@ -10,7 +10,7 @@ namespace SqlServerStandIn
 {
     class TdsType
     {
-        const byte IntN = 0x26, BitN = 0x68, FltN = 0x6D, DateTimeN = 0x6F, DecimalN = 0x6A, NumericN = 0x6C,
+        const byte IntN = 0x26, BitN = 0x68, FltN = 0x6D, DateTimeN = 0x6F, DecimalN = 0x6A, NumericN = 0x6C, TimeN = 0x29,
             NVarChar = 0xE7, NChar = 0xEF, VarChar = 0xA7, Char = 0xAF, VarBinary = 0xA5, Binary = 0xAD, Guid = 0x24;
         public static readonly byte[] DefaultCollation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         static readonly DateTime BaseDate = new DateTime(1900, 1, 1);
@@ -35,6 +35,7 @@ namespace SqlServerStandIn
                 case "bit": return new TdsType { code = BitN, maxLength = 1 };
                 case "float": return new TdsType { code = FltN, maxLength = 8 };
                 case "datetime": return new TdsType { code = DateTimeN, maxLength = 8 };
+                case "time": return new TdsType { code = TimeN, maxLength = 5, scale = 7 };
                 case "decimal":
                     byte scale = column.Scale ?? (byte)values.Where(v => v != null).Select(v => (decimal.GetBits(Convert.ToDecimal(v, CultureInfo.InvariantCulture))[3] >> 16) & 0xFF).DefaultIfEmpty(0).Max();
                     return new TdsType { code = DecimalN, maxLength = 17, precision = 38, scale = scale };
@@ -86,7 +87,9 @@ namespace SqlServerStandIn
         public void WriteTypeInfo(BinaryWriter w)
         {
             w.Write(code);
-            if (IsUShortLength)
+            if (code == TimeN)
+                w.Write(scale);
+            else if (IsUShortLength)
                 w.Write((ushort)maxLength);
             else
                 w.Write((byte)maxLength);
@@ -218,6 +221,10 @@ namespace SqlServerStandIn
                     w.Write(bits[0]); w.Write(bits[1]); w.Write(bits[2]);
                     for (int i = 12; i < maxLength - 1; i++)
                         w.Write((byte)0);
+                    break;
+                case TimeN:
+                    var time = value is TimeSpan t ? t : TimeSpan.Parse(Convert.ToString(value, culture), culture);
+                    w.Write(BitConverter.GetBytes(time.Ticks), 0, 5);
                     break;
                 default:
                     w.Write(((System.Guid)value).ToByteArray());

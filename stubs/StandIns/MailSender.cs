@@ -1,6 +1,8 @@
 // Stand-in for Persits.Email.MailSender (the Persits ASPEmail component), which no package registry serves.
-// Only the members that clsMail sets and calls. Send hands the message to System.Net.Mail:
+// Only the members that clsMail sets and calls. AddAddress keeps the address as given; Send checks it and hands
+// the message to System.Net.Mail:
 // with Queue off to the SMTP server at Host:Port, with Queue on as a .eml file into QueueFolder.
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -12,6 +14,7 @@ namespace Persits.Email
         public static string QueueFolder { get; set; } = Path.Combine(Path.GetTempPath(), "MailQueue");
 
         private readonly MailMessage message = new MailMessage();
+        private readonly List<(string Address, string Name)> addresses = new List<(string Address, string Name)>();
 
         public string From { get; set; }
         public string FromName { get; set; }
@@ -27,12 +30,14 @@ namespace Persits.Email
 
         public void AddAddress(string address, string name)
         {
-            message.To.Add(new MailAddress(address, name));
+            addresses.Add((address, name));
         }
 
         public void Send()
         {
             message.From = new MailAddress(From, FromName);
+            foreach (var (address, name) in addresses)
+                message.To.Add(new MailAddress(address, name));
             message.Subject = Subject;
             message.Body = Body;
             message.IsBodyHtml = IsHTML;

@@ -105,6 +105,8 @@ namespace EvriTia.Tests
             Assert.Equal("a", loaded.Name);
             Assert.Equal(new List<int> { 1, 2 }, loaded.Values);
             Assert.Null(VarManagement.Load(file + ".none"));
+            VarManagement.Save(7, file);
+            Assert.IsType<int>(VarManagement.Load(file));
 
             SavedThing back = VarManagement.DeserializeFromByte(VarManagement.SerializeToByte(new SavedThing { Name = "b", Values = new List<int> { 3 } }));
             Assert.Equal("b", back.Name);
@@ -122,6 +124,7 @@ namespace EvriTia.Tests
                 Assert.Equal("you@example.com", mail.ToAddresses.Single().Address);
                 Assert.Contains("Body 1", mail.MessageParts[0].BodyData);
             }
+            Assert.StartsWith("KO: ", clsMail.SendMail("Me", "me@example.com", "Someone", "not an address", "S", "B", false, Queue: false));
             clsMail.Port = 1;
             Assert.StartsWith("KO: ", clsMail.SendMail("Me", "me@example.com", "You", "you@example.com", "S", "B", false, Queue: false));
         }

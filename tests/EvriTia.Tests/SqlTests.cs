@@ -16,6 +16,14 @@ using Xunit;
 
 namespace EvriTia.Tests
 {
+    public class Slot : clsTable<Slot>
+    {
+        public string _TableName { get; } = "tblSlots";
+        public string _TableKey { get; } = "ID";
+        public int ID { get; set; }
+        public TimeSpan Length { get; set; }
+    }
+
     /// <summary>Each test gets the SQL Server stand-in on a free port with a fresh database, tables and a procedure.</summary>
     public class SqlTests : IDisposable
     {
@@ -71,7 +79,13 @@ namespace EvriTia.Tests
             Assert.Equal("a", ds.Tables[0].Rows.Cast<DataRow>().Single()["Name"]);
             var values = sql.Generic_DsRead("SELECT @Title AS t, @When AS w", new Hashtable { { "Title", "May 1968" }, { "When", DateTime.MinValue } }, CommandType.Text).Tables[0].Rows[0];
             Assert.Equal(new object[] { "May 1968", DBNull.Value }, values.ItemArray);
-            Assert.Equal(typeof(bool), sql.Generic_DsRead("SELECT TOP 1 * FROM tblItems").Tables[0].Columns["Active"].DataType);
+            Assert.Equal(typeof(bool), sql.Generic_DsRead("SELECT TOP 1 Active FROM tblItems").Tables[0].Columns["Active"].DataType);
+
+            sql.Generic_DsRead("CREATE PROCEDURE dbo.spCount @Name nvarchar(50), @Items int OUTPUT AS BEGIN SET NOCOUNT ON; DECLARE @n int; SET @n = (SELECT COUNT(*) FROM tblItems WHERE Name = @Name); SET @Items = ISNULL(@n, 0); SELECT Amount FROM tblItems WHERE Name = @Name; END", null, CommandType.Text);
+            HashOut = new Hashtable { { "Items", 0 } };
+            ds = sql.Generic_DsRead("dbo.spCount", new Hashtable { { "Name", "a" } }, ref HashOut);
+            Assert.Equal(1, HashOut["Items"]);
+            Assert.Equal(5.0, ds.Tables[0].Rows[0]["Amount"]);
 
             using (var smtp = EvriTiaTests.StartSmtp())
             {
@@ -88,6 +102,10 @@ namespace EvriTia.Tests
             Assert.Equal(1, item.ID);
             NewItem("two", 2).Add();
             NewItem("three", 3).Add(sql);
+            Assert.Equal(3, sql.Generic_DsRead("SELECT * FROM tblItems WHERE Active = @p", new Hashtable { { "p", true } }, CommandType.Text).Tables[0].Rows.Count);
+            sql.Generic_DsRead("CREATE TABLE tblSlots (ID int IDENTITY(1,1) PRIMARY KEY, Length time(7))");
+            new Slot { Length = new TimeSpan(0, 1, 30, 0, 250) }.Add(sql);
+            Assert.Equal(new TimeSpan(0, 1, 30, 0, 250), ((Slot)Slot.GetSingleItem("SELECT * FROM tblSlots", sql)).Length);
 
             var single = (Item)Item.GetSingleItem("SELECT * FROM tblItems WHERE ID = 1", sql);
             Assert.Equal("one", single.Name);
