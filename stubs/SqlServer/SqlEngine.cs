@@ -284,7 +284,8 @@ namespace SqlServerStandIn
         /// <summary>SQL Server stores the text 'True'/'False' (or '1'/'0') in a bit column as 1/0: triggers do it here.</summary>
         void StoreBitsAsNumbers(string table)
         {
-            foreach (var column in Query("SELECT name FROM pragma_table_info(@table) WHERE lower(type) = 'bit'", new Dictionary<string, object> { { "table", table } }).Rows.Select(r => (string)r[0]))
+            var columns = Query("SELECT name, type FROM pragma_table_info(@table)", new Dictionary<string, object> { { "table", table } }).Rows;
+            foreach (var column in columns.Where(r => DeclaredType((string)r[1]) == "bit").Select(r => (string)r[0]))
                 foreach (var action in new[] { "INSERT", "UPDATE" })
                     NonQuery("CREATE TRIGGER [__bit_" + table + "_" + column + "_" + action + "] AFTER " + action + " ON [" + table + "] WHEN typeof(NEW.[" + column + "]) = 'text' BEGIN UPDATE [" + table + "] SET [" + column + "] = lower(NEW.[" + column + "]) IN ('true', '1') WHERE rowid = NEW.rowid; END", null);
         }
