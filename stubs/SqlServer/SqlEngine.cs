@@ -3,6 +3,7 @@
 // SELECT @p = ..., SET @p = ..., INSERT ... OUTPUT INSERTED.col, INSERT without INTO, WITH (TABLOCK), DECLARE @t TABLE,
 // DECLARE @v type, SET NOCOUNT, MERGE, CREATE TABLE with IDENTITY(1,1) (bit columns store 'True'/'False' as 1/0)
 // and CREATE PROCEDURE, its body in BEGIN ... END or not. Procedures are kept in the table __procedures.
+// Like SQL Server, it refuses an INSERT ... VALUES of more than 1000 rows.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -273,6 +274,9 @@ namespace SqlServerStandIn
             var output = Regex.Match(s, @"\s+OUTPUT\s+(INSERTED\.\w+(?:\s*,\s*INSERTED\.\w+)*)", RegexOptions.IgnoreCase);
             if (output.Success && Regex.IsMatch(s, @"^INSERT\s", RegexOptions.IgnoreCase))
                 s = s.Remove(output.Index, output.Length) + " RETURNING " + Regex.Replace(output.Groups[1].Value, @"INSERTED\.", "", RegexOptions.IgnoreCase);
+            var rows = Regex.Match(s, @"^INSERT\s[^(]*\([^)]*\)\s*VALUES\s*(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (rows.Success && Regex.Matches(rows.Groups[1].Value, @"\)\s*,\s*\(").Count >= 1000)
+                throw new InvalidOperationException("The number of row value expressions in the INSERT statement exceeds the maximum allowed number of 1000 row values.");
             if (Regex.IsMatch(s, @"^CREATE\s+TABLE", RegexOptions.IgnoreCase))
             {
                 s = Regex.Replace(s, @"\b(?:big)?int\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+NOT\s+NULL)?(\s+PRIMARY\s+KEY)?", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);

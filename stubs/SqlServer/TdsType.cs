@@ -11,7 +11,8 @@ namespace SqlServerStandIn
     class TdsType
     {
         const byte IntN = 0x26, BitN = 0x68, FltN = 0x6D, DateTimeN = 0x6F, DecimalN = 0x6A, NumericN = 0x6C, TimeN = 0x29,
-            NVarChar = 0xE7, NChar = 0xEF, VarChar = 0xA7, Char = 0xAF, VarBinary = 0xA5, Binary = 0xAD, Guid = 0x24;
+            NVarChar = 0xE7, NChar = 0xEF, VarChar = 0xA7, Char = 0xAF, VarBinary = 0xA5, Binary = 0xAD, Guid = 0x24,
+            NText = 0x63;
         public static readonly byte[] DefaultCollation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         static readonly DateTime BaseDate = new DateTime(1900, 1, 1);
 
@@ -78,6 +79,10 @@ namespace SqlServerStandIn
                 case VarBinary: case Binary:
                     type.maxLength = r.ReadUInt16();
                     break;
+                case NText:
+                    type.maxLength = r.ReadInt32();
+                    type.collation = r.ReadBytes(5);
+                    break;
                 default:
                     throw new InvalidDataException("TDS type 0x" + type.code.ToString("X2") + " is not known here");
             }
@@ -104,6 +109,11 @@ namespace SqlServerStandIn
 
         public object ReadValue(BinaryReader r)
         {
+            if (code == NText)
+            {
+                int size = r.ReadInt32();
+                return size == -1 ? null : Encoding.Unicode.GetString(r.ReadBytes(size));
+            }
             if (IsUShortLength)
             {
                 byte[] data = IsPlp ? ReadPlp(r) : ReadUShortBytes(r);

@@ -90,6 +90,7 @@ namespace EvriTia.Tests
             Assert.Equal("perche citta", UtilitiesData.RemoveDiacritics("perché città"));
             Assert.Equal("l''a b c", UtilitiesData.CleanStringForSql(" l'a;b,  c "));
             Assert.Equal("a-b-c", UtilitiesData.NormalizeUrl("a b//c"));
+            Assert.Equal("a%20b%0A%C3%A8%F0%9F%98%80", UtilitiesData.UrlEncode("a b\nè😀"));
             Assert.Equal(7, UtilitiesData.IntTryParse("7"));
             Assert.Equal(0, UtilitiesData.Int64TryParse("x", out bool? valid));
             Assert.False(valid);

@@ -29,12 +29,13 @@ namespace EvriTia.Tests
     {
         readonly TdsServer server;
         readonly clsSqlInterface sql;
+        readonly string connectionString;
 
         public SqlTests()
         {
             server = new TdsServer(0, Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"));
             server.Start();
-            string connectionString = "Server=127.0.0.1," + server.Port + ";Database=test;User Id=sa;Password=x;Encrypt=false";
+            connectionString = "Server=127.0.0.1," + server.Port + ";Database=test;User Id=sa;Password=x;Encrypt=false";
             ConfigurationHelper.Configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { { "ConnectionStrings:ConnectionString", connectionString } }).Build();
             sql = new clsSqlInterface(connectionString);
             const string columns = "ID int IDENTITY(1,1) PRIMARY KEY, Name nvarchar(50), Amount float, Active bit, State nchar(1), Created datetime";
@@ -89,7 +90,7 @@ namespace EvriTia.Tests
 
             using (var smtp = EvriTiaTests.StartSmtp())
             {
-                Assert.Null(sql.Generic_DsRead("SELECT * FROM tblMissing"));
+                Assert.Throws<SqlException>(() => sql.Generic_DsRead("SELECT * FROM tblMissing"));
                 Assert.Contains("tblMissing", EvriTiaTests.WaitForMail(smtp).MessageParts[0].BodyData);
             }
         }
@@ -166,6 +167,10 @@ namespace EvriTia.Tests
             var structure = Item.GetDataTableStructure(null, sql);
             Assert.Empty(structure.Rows);
             Assert.Equal(new[] { "ID", "Name", "Amount", "Active", "State", "Created" }, structure.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+
+            Item.SaveAll(new List<Item> { NewItem("low", 1), NewItem("high", 9) }, new List<string> { "ID" }, Item.SaveOptions.Update, "Source.Name = 'high'", sql, false);
+            Assert.Equal("high", AllItems().Last().Name);
+            Assert.Equal(1001, Item.AddAll(Enumerable.Range(0, 1001).Select(i => NewItem("many", i)).ToList(), sql));
         }
 
         [Fact]
@@ -185,6 +190,9 @@ namespace EvriTia.Tests
             var rows = Item.ExecuteQuery("SELECT * FROM tblBulk ORDER BY Number", sql).Rows;
             Assert.Equal(new object[] { 1, "uno", new DateTime(2021, 5, 6, 7, 8, 9), true, DBNull.Value }, rows[0].ItemArray);
             Assert.Equal(new object[] { 2, "uno", new DateTime(2021, 5, 6, 7, 8, 9), true, "copied" }, rows[1].ItemArray);
+            var onePooledConnection = new clsSqlInterface(connectionString + ";Max Pool Size=1;Connect Timeout=3");
+            onePooledConnection.BulkCopy(table, "tblBulk");
+            onePooledConnection.BulkCopy(table, "tblBulk");
         }
 
         [Fact]
@@ -233,12 +241,13 @@ namespace EvriTia.Tests
         {
             var own = new OwnSqlInterface { Connection = new SqliteConnection("Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db")) };
             own.Connection.Open();
-            new SqliteCommand("CREATE TABLE tblItems (ID INTEGER PRIMARY KEY, Name TEXT, Amount REAL, Active, State, Created)", own.Connection).ExecuteNonQuery();
+            var create = new SqliteCommand("CREATE TABLE tblItems (ID INTEGER PRIMARY KEY, Name TEXT, Amount REAL, Active, State, Created)", own.Connection);
+            create.ExecuteNonQuery();
 
             Item.SaveAllEventArgs Save(double amount)
             {
                 var heard = new TaskCompletionSource<Item.SaveAllEventArgs>();
-                Item.SaveAll(new List<Item> { NewItem("a", amount) }, new List<string> { "Name" }, Item.SaveOptions.Update, null, null, null, own, false, e => heard.SetResult(e), new Hashtable { { "who", "test" } }, 0);
+                Item.SaveAll(new List<Item> { NewItem("a", amount) }, new List<string> { "Name" }, Item.SaveOptions.Update, null, null, null, own, false, e => { heard.SetResult(e); throw new InvalidOperationException("a subscriber that fails"); }, new Hashtable { { "who", "test" } }, 0);
                 Assert.True(heard.Task.Wait(TimeSpan.FromSeconds(20)));
                 return heard.Task.Result;
             }
@@ -256,6 +265,9 @@ namespace EvriTia.Tests
             var ko = Save(3);
             Assert.Equal(ISqlInterface.Execute.ExecuteResult.KO, ko.executeResult);
             Assert.Contains("SqliteException", ko.error);
+            new SqliteCommand("ROLLBACK", own.Connection).ExecuteNonQuery();
+            create.ExecuteNonQuery();
+            Assert.Equal(ISqlInterface.Execute.ExecuteResult.OK, Save(4).executeResult);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Data;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace CyveNor.Data
 {
@@ -87,33 +88,43 @@ namespace CyveNor.Data
 				Execute execute = null;
 				DataSet retVal = null;
 
-				//se riesci a prendere un valore eseguilo
-				while (executeQueue.TryDequeue(out execute))
+				try
 				{
-					try
+					//se riesci a prendere un valore eseguilo
+					while (executeQueue.TryDequeue(out execute))
 					{
-						Stopwatch stopwatch = new Stopwatch();
-						stopwatch.Start();
-						retVal = execute.SQLInterface.Generic_Execute(execute.strSql, execute.HashIn, ref execute.HashOut, CommandType.Text);
-						stopwatch.Stop();
+						try
+						{
+							Stopwatch stopwatch = new Stopwatch();
+							stopwatch.Start();
+							retVal = execute.SQLInterface.Generic_Execute(execute.strSql, execute.HashIn, ref execute.HashOut, execute.commandType);
+							stopwatch.Stop();
+						}
+						catch (Exception ex)
+						{
+							if (execute.errorCount < execute.maxErrors)
+							{
+								execute.errorCount++;
+								executeQueue.Enqueue(execute);
+								if (executeQueue.Count == 1)//se c'è solo un elemento rischio un ciclo continuo con errori quindi fermo
+									Thread.Sleep(500);
+							}
+							else
+							{
+								execute.OnExecuteEvent(null, Execute.ExecuteResult.KO, ex.ToString());
+							}
+							continue;
+						}
 						execute.OnExecuteEvent(retVal, Execute.ExecuteResult.OK, "");
 					}
-					catch (Exception ex)
-					{
-						if (execute.errorCount < execute.maxErrors)
-						{
-							execute.errorCount++;
-							executeQueue.Enqueue(execute);
-							if (executeQueue.Count == 1)//se c'è solo un elemento rischio un ciclo continuo con errori quindi fermo
-								Thread.Sleep(500);
-						}
-						else
-						{
-							execute.OnExecuteEvent(retVal, Execute.ExecuteResult.KO, ex.ToString());
-						}
-					}
 				}
-				Monitor.Exit(DequeueExecuteMRE);
+				finally
+				{
+					Monitor.Exit(DequeueExecuteMRE);
+				}
+				//un elemento accodato mentre il lock veniva rilasciato non resta in coda
+				if (!executeQueue.IsEmpty)
+					Task.Run(() => DequeueExecute());
 			}
 		}
 	}

@@ -221,6 +221,8 @@ using System.Threading;
                     return null;
                 String returnvalue = "";
                 String encodestr = encode;
+                Encoder encoder = Encoding.UTF8.GetEncoder();
+                byte[] bytes = new byte[4];
                 foreach (char c in encodestr)
                 {
                     int charValue = Convert.ToInt32(c);
@@ -229,7 +231,8 @@ using System.Threading;
                         (charValue >= 97 && charValue <= 122))
                         returnvalue += c.ToString();
                     else
-                        returnvalue = returnvalue + "%" + charValue.ToString("X");
+                        for (int i = 0, n = encoder.GetBytes(new[] { c }, 0, 1, bytes, 0, false); i < n; i++)
+                            returnvalue = returnvalue + "%" + bytes[i].ToString("X2");
                 }
 
                 return returnvalue;

@@ -128,6 +128,8 @@ namespace CyveNor.Data
 			{
 				ds = null;
 				EvriTia.clsMail.SendErrorMail(ex, "errors@mail.example", "errors@mail.example", false);
+				m_cn.Close();
+				throw;
 			}
 
 			m_cn.Close();
@@ -314,12 +316,12 @@ namespace CyveNor.Data
 				installConn = true;
 				m_cn.Open();
 			}
-			SqlTransaction oTaransaction = m_cn.BeginTransaction();
+			using SqlTransaction oTaransaction = m_cn.BeginTransaction();
 
 			try
 			{
 				//Crea un istanza di SqlBulkCopy
-				SqlBulkCopy bulkInsert = new SqlBulkCopy(m_cn, SqlBulkCopyOptions.Default, oTaransaction);
+				using SqlBulkCopy bulkInsert = new SqlBulkCopy(m_cn, SqlBulkCopyOptions.Default, oTaransaction);
 
 				//Specifica il nome della tabella di destinazione sul server.
 				bulkInsert.DestinationTableName = _TableName;
@@ -332,6 +334,8 @@ namespace CyveNor.Data
 			catch (Exception ex)
 			{
 				oTaransaction.Rollback();
+				if (installConn)
+					m_cn.Close();
 				throw ex;
 			}
 
@@ -370,7 +374,7 @@ namespace CyveNor.Data
 
 		public void BulkCopy(System.Data.DataTable DT, string _TableName, int Timeout = 60)
 		{
-			SqlBulkCopy b = new SqlBulkCopy(m_strFullConnectionString, SqlBulkCopyOptions.TableLock);
+			using SqlBulkCopy b = new SqlBulkCopy(m_strFullConnectionString, SqlBulkCopyOptions.TableLock);
 			b.DestinationTableName = _TableName;
 			b.BulkCopyTimeout = Timeout;
 			b.BatchSize = 10000;

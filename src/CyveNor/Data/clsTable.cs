@@ -205,7 +205,7 @@ namespace CyveNor.Data
 
             if (Items.Count > 0)
             {
-                if (ChunkSize > 1000)
+                if (ChunkSize <= 0 || ChunkSize > 1000)
                     ChunkSize = 1000;
 
                 String file;
@@ -420,7 +420,7 @@ namespace CyveNor.Data
                             strSql += "WHEN NOT MATCHED";
                             if (!string.IsNullOrWhiteSpace(InsertCondition))
                             {
-                                strSql += " " + InsertCondition;
+                                strSql += " AND " + InsertCondition;
                             }
                             strSql += " THEN \n INSERT " + "(" + FieldList + ") VALUES (" + FieldList + ")" + "\n";
                         }
