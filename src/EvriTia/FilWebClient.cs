@@ -100,11 +100,12 @@ namespace EvriTia
                 }
                 else if (Uri.IsWellFormedUriString(response.Headers["Location"], UriKind.Relative))
                 {
-                    request = this.GetWebRequest(new Uri(request.RequestUri.Scheme + Uri.SchemeDelimiter + request.RequestUri.Host + "/" + response.Headers["Location"]));
+                    request = this.GetWebRequest(new Uri(request.RequestUri, response.Headers["Location"]));
                 }
 
                 request.ContentLength = 0;
                 request.Method = "GET";
+                response.Close();
                 response = (HttpWebResponse)request.GetResponse();
             }
             return response;
@@ -178,7 +179,7 @@ namespace EvriTia
                 try
                 {
                     oldEx = null;
-                    switch (executeType.ToLower())
+                    switch ((executeType ?? (string.IsNullOrEmpty(postData) ? "DownloadString" : "UploadString")).ToLower())
                     {
                         case "uploadstring":
                             content = UploadString(uri, WebRequestMethods.Http.Post, postData);

@@ -54,6 +54,7 @@ namespace EvriTia
                         {
 
                         }
+                        cancellationToken.ThrowIfCancellationRequested();
 
 #if DEBUG
                         Console.WriteLine(string.Format("FilRateLimiter: EndWaitAt={0}", DateTime.Now));

@@ -34,7 +34,7 @@ namespace EvriTia {
                 return defaultEncoding;
             }
 
-            string encodingName = charsetKeyValue[1].Trim();
+            string encodingName = charsetKeyValue[1].Trim().Trim('"');
             if (string.IsNullOrEmpty(encodingName)) {
                 return defaultEncoding;
             }

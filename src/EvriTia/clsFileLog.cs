@@ -133,7 +133,7 @@ namespace EvriTia
                                     File.AppendAllText(LogFile, result);
                                     processed = true;
                                 }
-                                catch
+                                catch (IOException ex) when (ex.GetType() == typeof(IOException))
                                 {
                                     // File busy can not write to it, so wait...
                                     Thread.Sleep(rand.Next(10, 100));
@@ -187,7 +187,7 @@ namespace EvriTia
                                 File.AppendAllText(LogFile, grandResult);
                                 processed = true;
                             }
-                            catch
+                            catch (IOException ex) when (ex.GetType() == typeof(IOException))
                             {
                                 // File busy can not write to it, so wait...
                                 Thread.Sleep(rand.Next(10, 100));
@@ -205,6 +205,9 @@ namespace EvriTia
                 }
                 // NO EXCEPTIONS ALLOWED BECAUSE AS A THREAD IT WILL CRASH YOUR PROGRAM
                 System.Threading.Monitor.Exit(locker);
+                // An item queued while the lock was being released is written too
+                if (!logItems.IsEmpty)
+                    System.Threading.Tasks.Task.Run(() => DequeueLog());
             }
         }
 

@@ -182,6 +182,9 @@ namespace EvriTia.Tests
 
             Assert.EndsWith("|m", File.ReadAllText(Path.Combine(dir, "month_" + DateTime.Now.ToString("yyyy-MM") + ".txt")));
             Assert.EndsWith("|s", File.ReadAllText(Path.Combine(dir, "static.txt")));
+            var noFolder = new clsFileLog(Path.Combine(dir, "missing", "log.txt"));
+            noFolder.Write("lost");
+            Assert.True(Task.Run(noFolder.Dispose).Wait(TimeSpan.FromSeconds(10)));
         }
     }
 }

@@ -30,7 +30,7 @@ namespace EvriTia.Tests
         public void Sitemap()
         {
             var sitemap = new SitemapManager { MaxRows = 2 };
-            foreach (var page in new[] { "a", "b", "c" })
+            foreach (var page in new[] { "a", "b", "c?x=1&y=2" })
                 sitemap.AddItem("http://localhost/" + page);
             sitemap.FinalizeSitemap();
         }
@@ -121,7 +121,7 @@ namespace EvriTia.Tests
             var folder = Path.Combine(webRoot, "sitemaps");
             Assert.Equal(new[] { "sitemap_0.xml", "sitemap_1.xml", "sitemap_index.xml" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
             Assert.Contains("<loc>http://localhost/b</loc>", File.ReadAllText(Path.Combine(folder, "sitemap_0.xml")));
-            Assert.Contains("<loc>http://localhost/c</loc>", File.ReadAllText(Path.Combine(folder, "sitemap_1.xml")));
+            Assert.Equal("http://localhost/c?x=1&y=2", System.Xml.Linq.XDocument.Load(Path.Combine(folder, "sitemap_1.xml")).Descendants().First(e => e.Name.LocalName == "loc").Value);
             Assert.Contains("<loc>http://localhost/sitemaps/sitemap_1.xml</loc>", File.ReadAllText(Path.Combine(folder, "sitemap_index.xml")));
         }
 

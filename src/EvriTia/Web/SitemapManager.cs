@@ -40,14 +40,14 @@ namespace EvriTia.Web {
 
             if (Indented) {
                 Output.Append("  <url>\r\n");
-                Output.Append("    <loc>" + url + "</loc>\r\n");
+                Output.Append("    <loc>" + System.Security.SecurityElement.Escape(url) + "</loc>\r\n");
                 Output.Append("    <lastmod>" + System.DateTime.Today.ToString("yyyy-MM-dd") + "</lastmod>\r\n");
                 Output.Append("    <changefreq>weekly</changefreq>\r\n");
                 Output.Append("    <priority>1</priority>\r\n");
                 Output.Append("  </url>\r\n");
             } else {
                 Output.Append("<url>");
-                Output.Append("<loc>" + url + "</loc>");
+                Output.Append("<loc>" + System.Security.SecurityElement.Escape(url) + "</loc>");
                 Output.Append("<lastmod>" + System.DateTime.Today.ToString("yyyy-MM-dd") + "</lastmod>");
                 Output.Append("<changefreq>weekly</changefreq>");
                 Output.Append("<priority>1</priority>");
@@ -75,7 +75,7 @@ namespace EvriTia.Web {
 
             OutputIndex.Append("   <sitemap>\r\n");
             OutputIndex.Append("      <loc>" + HttpContextHelper.GetAbsoluteUrlFromRelative(HttpContextHelper.UrlHelper.Content(RelativePath + "/" + Path.GetFileName(filesitemapName))).ToLower() + "</loc>\r\n");
-            OutputIndex.Append("      <lastmod>" + System.DateTime.Now.ToString("s") + "+00:00</lastmod>\r\n");
+            OutputIndex.Append("      <lastmod>" + System.DateTime.UtcNow.ToString("s") + "+00:00</lastmod>\r\n");
             OutputIndex.Append("   </sitemap>\r\n");
 
             sitemapOpened = false;
