@@ -128,11 +128,12 @@ namespace CyveNor.Data
 			{
 				ds = null;
 				EvriTia.clsMail.SendErrorMail(ex, "errors@mail.example", "errors@mail.example", false);
-				m_cn.Close();
 				throw;
 			}
-
-			m_cn.Close();
+			finally
+			{
+				m_cn.Close();
+			}
 
 			return ds;
 		}
@@ -334,13 +335,13 @@ namespace CyveNor.Data
 			catch (Exception ex)
 			{
 				oTaransaction.Rollback();
-				if (installConn)
-					m_cn.Close();
 				throw ex;
 			}
-
-			if (installConn)
-				m_cn.Close();
+			finally
+			{
+				if (installConn)
+					m_cn.Close();
+			}
 		}
 
 		public override DataSet Generic_Execute(string ProcName, Hashtable HashIn, ref Hashtable HashOut, CommandType commandType = CommandType.StoredProcedure)
