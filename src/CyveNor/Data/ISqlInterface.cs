@@ -11,7 +11,7 @@ namespace CyveNor.Data
 	public abstract class ISqlInterface
 	{
 		public static ConcurrentQueue<Execute> executeQueue { get; set; } = new ConcurrentQueue<Execute>();
-		static object DequeueExecuteMRE = new object();
+		static object DequeueExecuteLock = new object();
 
 		public class Execute
 		{
@@ -81,7 +81,7 @@ namespace CyveNor.Data
 		/// </summary>
 		public static void DequeueExecute()
 		{
-			if (Monitor.TryEnter(DequeueExecuteMRE))
+			if (Monitor.TryEnter(DequeueExecuteLock))
 			{
 				if (Thread.CurrentThread.Name == null)
 					Thread.CurrentThread.Name = "DequeueExecute";
@@ -95,10 +95,7 @@ namespace CyveNor.Data
 					{
 						try
 						{
-							Stopwatch stopwatch = new Stopwatch();
-							stopwatch.Start();
 							retVal = execute.SQLInterface.Generic_Execute(execute.strSql, execute.HashIn, ref execute.HashOut, execute.commandType);
-							stopwatch.Stop();
 						}
 						catch (Exception ex)
 						{
@@ -120,7 +117,7 @@ namespace CyveNor.Data
 				}
 				finally
 				{
-					Monitor.Exit(DequeueExecuteMRE);
+					Monitor.Exit(DequeueExecuteLock);
 				}
 				//un elemento accodato mentre il lock veniva rilasciato non resta in coda
 				if (!executeQueue.IsEmpty)

@@ -276,7 +276,7 @@ using System.Threading;
             {
                 Int32 number;
 
-                if (IsNumeric((Object)Expression) && (Int32.TryParse(Convert.ToString(Expression), out number)))
+                if (IsNumeric(Expression) && (Int32.TryParse(Convert.ToString(Expression), out number)))
                 {
                     return true;
                 }
@@ -399,7 +399,7 @@ using System.Threading;
                 }
                 byte[] bytes = encoding.GetBytes(sSrc);
                 length = LCMapStringA(localeID, dwMapFlags, bytes, bytes.Length, null, 0);
-                byte[] dst = new byte[(length - 1) + 1];
+                byte[] dst = new byte[length];
                 length = LCMapStringA(localeID, dwMapFlags, bytes, bytes.Length, dst, length);
                 return encoding.GetString(dst);
             }
@@ -486,8 +486,7 @@ using System.Threading;
             {
                 if (source == null)
                     return null;
-                var result = _htmlRemoverRegex.Replace(source, string.Empty);
-                return result;
+                return _htmlRemoverRegex.Replace(source, string.Empty);
             }
 
             public static Boolean IsEmail(string strIn)

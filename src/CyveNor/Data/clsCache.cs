@@ -131,10 +131,7 @@ namespace CyveNor.Data
 					{
 						try
 						{
-							if (CacheObj is System.IDisposable)
-							{
-								((System.IDisposable)CacheObj).Dispose();
-							}
+							CacheObj.Dispose();
 						}
 
 						catch { }

@@ -73,13 +73,13 @@ namespace CyveNor.Data
 					if (HashIn[strKey] is DateTime)
 					{
 						if ((DateTime)HashIn[strKey] != DateTime.MinValue)
-							sPar = new SqlParameter(Convert.ToString("@" + strKey), HashIn[strKey]);
+							sPar = new SqlParameter("@" + strKey, HashIn[strKey]);
 						else
-							sPar = new SqlParameter(Convert.ToString("@" + strKey), DBNull.Value);
+							sPar = new SqlParameter("@" + strKey, DBNull.Value);
 					}
 					else
 					{
-						sPar = new SqlParameter(Convert.ToString("@" + strKey), HashIn[strKey]);
+						sPar = new SqlParameter("@" + strKey, HashIn[strKey]);
 					}
 					sPar.Direction = ParameterDirection.Input;
 					cmd.Parameters.Add(sPar);
@@ -92,9 +92,9 @@ namespace CyveNor.Data
 				foreach (string strKey in HashOut.Keys)
 				{
 					if (HashOut[strKey] != null)
-						sPar = new SqlParameter(Convert.ToString("@" + strKey), HashOut[strKey]);
+						sPar = new SqlParameter("@" + strKey, HashOut[strKey]);
 					else
-						sPar = new SqlParameter(Convert.ToString("@" + strKey), "");
+						sPar = new SqlParameter("@" + strKey, "");
 					sPar.Size = 1000;
 					sPar.Direction = ParameterDirection.InputOutput;
 					cmd.Parameters.Add(sPar);
@@ -150,7 +150,7 @@ namespace CyveNor.Data
 				{
 					strFieldValues += "NULL,";
 				}
-				else if ((HashIn[strKey].GetType() == System.Type.GetType("System.DateTime")))
+				else if (HashIn[strKey].GetType() == typeof(DateTime))
 				{
 					strFieldValues = strFieldValues + "'" + UtilitiesData.ConvertDateTime((DateTime)HashIn[strKey]) + "',";
 				}
@@ -210,7 +210,7 @@ namespace CyveNor.Data
 				{
 					strFieldValues += "NULL,";
 				}
-				else if ((HashIn[strKey].GetType() == System.Type.GetType("System.DateTime")))
+				else if (HashIn[strKey].GetType() == typeof(DateTime))
 				{
 					strFieldValues = strFieldValues + "'" + UtilitiesData.ConvertDateTime((DateTime)HashIn[strKey]) + "',";
 				}
@@ -265,7 +265,6 @@ namespace CyveNor.Data
 			string strFieldsPair = null;
 			string AndSep = "";
 			string Condition = "";
-			string Tail = "";
 			System.Globalization.CultureInfo MyCultureInfo = CultureInfo.GetCultureInfo("en-US");
 
 			switch (UpdateOrWhere.ToLower())
@@ -288,7 +287,7 @@ namespace CyveNor.Data
 				{
 					strFieldsPair = strFieldsPair + QuoteName(strKey) + Condition + "NULL" + AndSep;
 				}
-				else if ((HashIn[strKey].GetType() == System.Type.GetType("System.DateTime")))
+				else if (HashIn[strKey].GetType() == typeof(DateTime))
 				{
 					strFieldsPair = strFieldsPair + QuoteName(strKey) + "='" + UtilitiesData.ConvertDateTime((DateTime)HashIn[strKey]) + "'" + AndSep;
 				}
@@ -311,18 +310,18 @@ namespace CyveNor.Data
 
 		public void BulkInsert(DataTable TB, string _TableName)
 		{
-			bool installConn = false;
+			bool connOpened = false;
 			if (m_cn.State != ConnectionState.Open)
 			{
-				installConn = true;
+				connOpened = true;
 				m_cn.Open();
 			}
-			using SqlTransaction oTaransaction = m_cn.BeginTransaction();
+			using SqlTransaction oTransaction = m_cn.BeginTransaction();
 
 			try
 			{
 				//Crea un istanza di SqlBulkCopy
-				using SqlBulkCopy bulkInsert = new SqlBulkCopy(m_cn, SqlBulkCopyOptions.Default, oTaransaction);
+				using SqlBulkCopy bulkInsert = new SqlBulkCopy(m_cn, SqlBulkCopyOptions.Default, oTransaction);
 
 				//Specifica il nome della tabella di destinazione sul server.
 				bulkInsert.DestinationTableName = _TableName;
@@ -330,16 +329,16 @@ namespace CyveNor.Data
 				//Scrive il contenuto della DataTable fornita sulla tabella di destinazione.
 				bulkInsert.WriteToServer(TB);
 
-				oTaransaction.Commit();
+				oTransaction.Commit();
 			}
 			catch (Exception ex)
 			{
-				oTaransaction.Rollback();
+				oTransaction.Rollback();
 				throw ex;
 			}
 			finally
 			{
-				if (installConn)
+				if (connOpened)
 					m_cn.Close();
 			}
 		}

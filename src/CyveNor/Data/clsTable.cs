@@ -19,7 +19,7 @@ namespace CyveNor.Data
     [Serializable()]
     public abstract class clsTable<T> where T : clsTable<T>, new()
     {
-        static readonly object mre = new object();
+        static readonly object locker = new object();
         public static DBTypes DBType { get; set; }
 
         public enum DBTypes
@@ -68,9 +68,7 @@ namespace CyveNor.Data
             if (SQLInterface == null)
                 SQLInterface = new clsSqlInterface();
 
-            DataSet data = SQLInterface.Generic_Execute(strSql, HashIn, ref HashOut);
-            
-            return data;
+            return SQLInterface.Generic_Execute(strSql, HashIn, ref HashOut);
         }
 
         public static List<Object> GetMultipleItems(string strSql, Hashtable HashIn = null, ISqlInterface SQLInterface = null, bool PreserveOrder= true)
@@ -208,7 +206,7 @@ namespace CyveNor.Data
                 if (ChunkSize <= 0 || ChunkSize > 1000)
                     ChunkSize = 1000;
 
-                String file;
+                String fieldsList;
                 List<List<T>> Groups = null;
                 if (ChunkSize > 0)
                 {
@@ -225,7 +223,7 @@ namespace CyveNor.Data
                     string value = null;
                     //----------------COMMON FIELDS and FIELDVALUES inserts
                     fields = row[0].CreateFieldsHashtable(IdentityInsert: IdentityInsert);
-                    file = "(" + SQLInterface.CreateFieldsList(fields) + ")";
+                    fieldsList = "(" + SQLInterface.CreateFieldsList(fields) + ")";
 
                     foreach (T Item in row)
                     {
@@ -235,7 +233,7 @@ namespace CyveNor.Data
                     value = value.RemoveLast();
                     //-----------------
 
-                    strSql = "INSERT INTO " + TableName + file;
+                    strSql = "INSERT INTO " + TableName + fieldsList;
                     strSql = strSql + " VALUES " + value;
 
                     SQLInterface.Generic_Execute(strSql, null, ref HashOut);
@@ -400,7 +398,7 @@ namespace CyveNor.Data
 
                         //CREATE FIELDS LIST
                         fields = row[0].CreateFieldsHashtable(IdentityInsert: true);
-                        string fieldsValues = (SQLInterface.CreateFieldsList(fields));
+                        string sourceFieldsList = SQLInterface.CreateFieldsList(fields);
 
                         if (IdentityInsert == false)                           
                             fields.Remove(TableKey);
@@ -409,7 +407,7 @@ namespace CyveNor.Data
 
                         strSql = "DECLARE @ACTIONS TABLE (action varchar(10),PK_ID int)\n";
                         strSql += "MERGE INTO " + TableName + " WITH (TABLOCK) as Target \n";
-                        strSql += "USING (VALUES " + values + ") as Source " + "(" + fieldsValues + ") \n";
+                        strSql += "USING (VALUES " + values + ") as Source " + "(" + sourceFieldsList + ") \n";
 
                         //KEYS
                         strSql += "ON " + String.Join(" and ", MatchFields.Select(x => "(Target." + x + "=Source." + x + " OR (Target." + x + " IS NULL AND Source." + x + " IS NULL))")) + " \n";
@@ -467,8 +465,7 @@ namespace CyveNor.Data
 
                         foreach (T item in row)
                         {
-                            clsTable<T> Item = item;
-                            fieldsHash = Item.CreateFieldsHashtable(null, false);
+                            fieldsHash = item.CreateFieldsHashtable(null, false);
                             string strUpdSql = SQLInterface.CreateUpdateSql(TableName, fieldsHash, null, null);
 
                             if (MatchFields.Count > 0)
@@ -476,13 +473,13 @@ namespace CyveNor.Data
                                 strUpdSql += " WHERE ";
                                 foreach (var match in MatchFields)
                                 {
-                                    strUpdSql += string.Format(" {0}='{1}' AND ", match, Item.GetProperty(match)?.ToString().Replace("'", "''"));
+                                    strUpdSql += string.Format(" {0}='{1}' AND ", match, item.GetProperty(match)?.ToString().Replace("'", "''"));
                                 }
                                 strUpdSql = strUpdSql.Substring(0, strUpdSql.Length - 4);
                             }
                             strUpdSql += ";";
 
-                            fieldsHash = Item.CreateFieldsHashtable(null, IdentityInsert);
+                            fieldsHash = item.CreateFieldsHashtable(null, IdentityInsert);
                             var strInsertSql = SQLInterface.CreateInsertSql(TableName, fieldsHash, null, ISqlInterface.InsertSqlMode.Select) + " WHERE changes() = 0;";
 
                             strSql = strSql + strUpdSql + "\n" + strInsertSql + "\n";
@@ -608,7 +605,7 @@ namespace CyveNor.Data
             {
                 if (p.PropertyType.IsEnum)
                 {
-                    if (p.PropertyType.GetCustomAttribute<CharEnumAttribute>()?.Name.ToString().ToLower() == "true")
+                    if (p.PropertyType.GetCustomAttribute<CharEnumAttribute>()?.Name == true)
                         retVal = (char)(int)p.GetValue(this, null);
                     else if (p.PropertyType.GetCustomAttribute<EnumMemberAttribute>() != null)
                         retVal = p.PropertyType.GetCustomAttribute<EnumMemberAttribute>().Value;
@@ -659,7 +656,7 @@ namespace CyveNor.Data
                 {
                     if (p.PropertyType.IsEnum)
                     {
-                        if (p.PropertyType.GetCustomAttribute<CharEnumAttribute>()?.Name.ToString().ToLower() == "true")
+                        if (p.PropertyType.GetCustomAttribute<CharEnumAttribute>()?.Name == true)
                             p.SetValue(this, Enum.ToObject(p.PropertyType, (ushort)value.ToString().First()), null);
                         else if (p.PropertyType.GetCustomAttribute<EnumMemberAttribute>() != null)
                             p.SetValue(this, Enum.ToObject(p.PropertyType, p.PropertyType.GetCustomAttribute<EnumMemberAttribute>().Value), null);
@@ -743,14 +740,14 @@ namespace CyveNor.Data
             }
 
             //IF NOT ADD_WITH_KEY OR UPDATE DELETE KEY FROM PARAMS
-            PropertyInfo ittt = CurrentInstance.GetType().GetProperty("_IdentityAutomatic");
-            bool autoT = true;
-            if(ittt!= null)
+            PropertyInfo identityAutomaticProperty = CurrentInstance.GetType().GetProperty("_IdentityAutomatic");
+            bool identityAutomatic = true;
+            if(identityAutomaticProperty!= null)
             {
-                autoT = (bool)ittt.GetValue(CurrentInstance);
+                identityAutomatic = (bool)identityAutomaticProperty.GetValue(CurrentInstance);
             }
             
-            if (autoT == true && IdentityInsert == false)
+            if (identityAutomatic == true && IdentityInsert == false)
             {                
                 ActualHashtable.Remove((String)CurrentInstance.GetType().GetProperty("_TableKey").GetValue(CurrentInstance));
             }
@@ -773,7 +770,7 @@ namespace CyveNor.Data
         public clsTable()
         {
             CurrentInstance = this;
-            lock (mre)
+            lock (locker)
             {
                 if (CurrentInstance.GetType().GetProperty("RecordFieldName", BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance).GetValue(CurrentInstance) == null)
                 {
