@@ -96,7 +96,7 @@ namespace EvriTia
             {
                 if (Uri.IsWellFormedUriString(response.Headers["Location"], UriKind.Absolute))
                 {
-                    request = (this.GetWebRequest(new Uri(response.Headers["Location"])));
+                    request = this.GetWebRequest(new Uri(response.Headers["Location"]));
                 }
                 else if (Uri.IsWellFormedUriString(response.Headers["Location"], UriKind.Relative))
                 {

@@ -42,7 +42,7 @@ namespace EvriTia
             int count = end - start;
             if (start > 0)
                 count--;
-            return s / (count);
+            return s / count;
         }
 
         public static double StandardDeviation(this List<double> values)

@@ -17,10 +17,9 @@ namespace EvriTia {
         }
         public static string Unzip(byte[] zippedBuffer) {
             using (var inStream = new MemoryStream(zippedBuffer)) {
-                using (var bigStreamOut = new GZipStream(inStream, CompressionMode.Decompress)) {
-                    using (var streamReader = new StreamReader(bigStreamOut)) {
-                        string conFileContent = streamReader.ReadToEnd();
-                        return conFileContent;
+                using (var zip = new GZipStream(inStream, CompressionMode.Decompress)) {
+                    using (var streamReader = new StreamReader(zip)) {
+                        return streamReader.ReadToEnd();
                     }
                 }
             }

@@ -82,9 +82,9 @@ namespace EvriTia
 
         public static void Write(string FilenName, string strText)
         {
-            using (var logil = new clsFileLog(FilenName))
+            using (var log = new clsFileLog(FilenName))
             {
-                logil.Write(strText);
+                log.Write(strText);
             }
         }
 

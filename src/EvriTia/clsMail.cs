@@ -55,7 +55,7 @@ namespace EvriTia
         public static void SendErrorMail(Exception ex, string fromEMail, string toEmail, bool Queue=true)
         {
             string strErrorMessage = "";
-            string request_line = "";
+            string requestIp = "";
             string URL = "";
             HttpRequest Request = null;
             var HttpContext = HttpContextHelper.Current;
@@ -69,7 +69,7 @@ namespace EvriTia
                     Request = HttpContext.Request;
                 }
                 if (HttpContext?.Connection != null)
-                    request_line = HttpContext.Connection.RemoteIpAddress.ToString();
+                    requestIp = HttpContext.Connection.RemoteIpAddress.ToString();
 
             }
             catch { }
@@ -77,7 +77,7 @@ namespace EvriTia
             string subject;
             if (Request != null) 
             {
-                strErrorMessage = "IP Request: " + request_line + "\r\n";
+                strErrorMessage = "IP Request: " + requestIp + "\r\n";
                 strErrorMessage += "Errore all'indirizzo: " + URL + "\r\n\r\n";
                 strErrorMessage += "Method: " + Request.Method + "\r\n";
                 if (Request.Method.ToLower() == "post" && Request.HasFormContentType)
