@@ -198,37 +198,8 @@ namespace CyveNor.Data
 		public override string CreateInsertSql(string _TableName, System.Collections.Hashtable HashIn, string TableKey = null, ISqlInterface.InsertSqlMode insertSqlModel = ISqlInterface.InsertSqlMode.Values)
 		{
 			string strSql = null;
-			string strFieldsList = "";
-			string strFieldValues = "";
-			System.Globalization.CultureInfo MyCultureInfo = CultureInfo.GetCultureInfo("en-US");
-
-			foreach (string strKey in HashIn.Keys)
-			{
-				strFieldsList = strFieldsList + QuoteName(strKey) + ",";
-
-				if (HashIn[strKey] == null)
-				{
-					strFieldValues += "NULL,";
-				}
-				else if (HashIn[strKey].GetType() == typeof(DateTime))
-				{
-					strFieldValues = strFieldValues + "'" + UtilitiesData.ConvertDateTime((DateTime)HashIn[strKey]) + "',";
-				}
-				else if (UtilitiesData.IsNumericType(HashIn[strKey].GetType()))
-				{
-					strFieldValues = strFieldValues + "'" + Convert.ToDouble(HashIn[strKey]).ToString(MyCultureInfo.NumberFormat).Replace("'", "''") + "',";
-				}
-				else if (HashIn[strKey] is byte[])
-				{
-					strFieldValues = strFieldValues + "0x" + string.Join("", ((byte[])HashIn[strKey]).Select(n => n.ToString("X2"))) + ",";
-				}
-				else
-				{
-					strFieldValues = strFieldValues + "N'" + Convert.ToString(HashIn[strKey]).Replace("'", "''") + "',";
-				}
-			}
-			strFieldsList = strFieldsList.Remove(strFieldsList.Length - 1);
-			strFieldValues = strFieldValues.Remove(strFieldValues.Length - 1);
+			string strFieldsList = CreateFieldsList(HashIn);
+			string strFieldValues = CreateFieldValues(HashIn);
 
 			//se si vuole ottenere la chiave appena inserita
 			strSql = "INSERT INTO " + _TableName + "(" + strFieldsList + ") ";
