@@ -126,7 +126,6 @@ namespace CyveNor.Data
 			}
 			catch (Exception ex)
 			{
-				ds = null;
 				EvriTia.clsMail.SendErrorMail(ex, "errors@mail.example", "errors@mail.example", false);
 				throw;
 			}

@@ -207,15 +207,7 @@ namespace CyveNor.Data
                     ChunkSize = 1000;
 
                 String fieldsList;
-                List<List<T>> Groups = null;
-                if (ChunkSize > 0)
-                {
-                    Groups = Items.ChunkBy<T>(ChunkSize);
-                }
-                else
-                {
-                    Groups = new List<List<T>> { Items };
-                }
+                List<List<T>> Groups = Items.ChunkBy<T>(ChunkSize);
 
                 HashOut.Add("ROWCOUNT", "");
                 foreach (var row in Groups)
